@@ -40,7 +40,7 @@ public sealed class SessionTests : IDisposable {
         return (process.ExitCode, error);
     }
 
-    string Message(string operation, string token = Token) => JsonSerializer.Serialize(new { operation, root, token });
+    string Message(string operation) => JsonSerializer.Serialize(new { operation, root, token = Token });
 
     void AssertIdentity(JsonElement value) {
         Assert.Equal(root, value.GetProperty("root").GetString());
